@@ -1,0 +1,47 @@
+using System;
+using System.ServiceModel;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.SelfHost;
+
+namespace VALNEVIK.AccountRight.API.Core.Hosting
+{
+    /// <summary>
+    /// Self-hosts the API over HTTP with ASP.NET Web API; one server at a time.
+    /// </summary>
+    public static class ApiSelfHost
+    {
+        private static HttpSelfHostServer server;
+
+        public static Task Start(string address, ApiExecutionContext apiContext,
+            Action<HttpSelfHostConfiguration, HttpSelfHostServer> started,
+            long maxReceivedMessageSize, HostNameComparisonMode hostNameComparisonMode)
+        {
+            var configuration = new HttpSelfHostConfiguration(address)
+            {
+                MaxReceivedMessageSize = maxReceivedMessageSize,
+                HostNameComparisonMode = hostNameComparisonMode
+            };
+            configuration.Properties[typeof(ApiExecutionContext)] = apiContext;
+            configuration.Routes.MapHttpRoute("DefaultApi", "{controller}/{id}", new { id = RouteParameter.Optional });
+
+            var selfHostServer = new HttpSelfHostServer(configuration);
+            server = selfHostServer;
+            // The callback is only told of a server that opened.
+            return selfHostServer.OpenAsync().ContinueWith(t => started(configuration, selfHostServer),
+                TaskContinuationOptions.OnlyOnRanToCompletion);
+        }
+
+        public static void Stop()
+        {
+            if (server == null)
+            {
+                return;
+            }
+
+            server.CloseAsync().Wait();
+            server.Dispose();
+            server = null;
+        }
+    }
+}
