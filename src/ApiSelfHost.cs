@@ -13,7 +13,7 @@ namespace VALNEVIK.AccountRight.API.Core.Hosting
     {
         private static HttpSelfHostServer server;
 
-        public static Task Start(string address, ApiExecutionContext apiContext,
+        public static async Task Start(string address, ApiExecutionContext apiContext,
             Action<HttpSelfHostConfiguration, HttpSelfHostServer> started,
             long maxReceivedMessageSize, HostNameComparisonMode hostNameComparisonMode)
         {
@@ -27,9 +27,9 @@ namespace VALNEVIK.AccountRight.API.Core.Hosting
 
             var selfHostServer = new HttpSelfHostServer(configuration);
             server = selfHostServer;
-            // The callback is only told of a server that opened.
-            return selfHostServer.OpenAsync().ContinueWith(t => started(configuration, selfHostServer),
-                TaskContinuationOptions.OnlyOnRanToCompletion);
+            // The callback is only told of a server that opened; a failure to open faults the task.
+            await selfHostServer.OpenAsync();
+            started(configuration, selfHostServer);
         }
 
         public static void Stop()

@@ -61,7 +61,8 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost
 
             // Startup runs on a worker task so OnStart returns promptly to the service control
             // manager; configuration errors therefore never fail the start request itself.
-            Task.Run(() =>
+            // The worker logs a failure to start and stops the service instead.
+            Task.Run(async () =>
                         {
                             try
                             {
@@ -105,10 +106,8 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost
                                     {
                                        WriteEntry("An Unhandled Exception Occurred:" + e.ExceptionObject);
                                     };
-                                // Start's return is awaited by nothing here; a failure it throws
-                                // lands in the catch below and is only logged, so the service
-                                // still reports as running.
-                                ApiSelfHost.Start(address
+                                // A failure to open the server lands in the catch below.
+                                await ApiSelfHost.Start(address
                                     , apiContext,
                                     (c, s) =>
                                     {
@@ -117,7 +116,8 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost
                             }
                             catch (Exception ex)
                             {
-                                WriteEntry(string.Format("Exception Occurred {0}", ex.Message));
+                                WriteEntry(string.Format("Exception Occurred {0}", ex));
+                                Stop();
                             }
                         });
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -16,6 +17,8 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost.Tests
     {
         private class ControlledService : HuxleyApiService
         {
+            private readonly ManualResetEventSlim stopped = new ManualResetEventSlim();
+
             public void CallOnStart()
             {
                 OnStart(new string[0]);
@@ -24,6 +27,17 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost.Tests
             public void CallOnStop()
             {
                 OnStop();
+            }
+
+            protected override void OnStop()
+            {
+                base.OnStop();
+                stopped.Set();
+            }
+
+            public bool StoppedItself()
+            {
+                return stopped.Wait(TimeSpan.FromSeconds(10));
             }
         }
 
@@ -80,6 +94,29 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost.Tests
         }
 
         [Fact]
+        public void AFailureToOpenIsLoggedAndStopsTheService()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, new Uri(Address).Port);
+            taken.Start();
+            try
+            {
+                var service = new ControlledService();
+                var seen = Log().Length;
+                service.CallOnStart();
+
+                var log = LogUntil(seen, "Exception Occurred");
+                Assert.Equal(2, log.Length);
+                Assert.Equal("Starting Server @ " + Address + " ", log[0]);
+                Assert.StartsWith("Exception Occurred System.Net.Sockets.SocketException", log[1]);
+                Assert.True(service.StoppedItself());
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
+
+        [Fact]
         public async Task EmptyAddressIsLoggedAndStartsNoServer()
         {
             // Mono reads the settings once a domain, so the empty address gets a domain of its own.
@@ -101,9 +138,10 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost.Tests
                 var log = LogUntil(seen, "Exception Occurred");
                 Assert.Equal(2, log.Length);
                 Assert.Equal("Installation Address can not be empty", log[0]);
-                Assert.StartsWith("Exception Occurred Installation Address can not be empty", log[1]);
+                Assert.StartsWith("Exception Occurred System.Configuration.ConfigurationErrorsException: Installation Address can not be empty", log[1]);
+                Assert.Contains("at " + typeof(HuxleyApiService).FullName, log[1]);
                 await AssertRefused();
-                service.CallOnStop();
+                Assert.True(service.StoppedItself());
             }
             finally
             {
