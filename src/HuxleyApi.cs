@@ -67,14 +67,14 @@ namespace VALNEVIK.AccountRight.API.WindowsServiceHost
                             try
                             {
                                 var address = ConfigurationManager.AppSettings["InstallationAddress"];
-                                var caSiteContext = ConfigurationManager.AppSettings["InstallationContext"];
+                                var installationContextSetting = ConfigurationManager.AppSettings["InstallationContext"];
 
                                 InstallationContext installationContext;
 
                                 // Matching ignores case, so "public" and "Public" both parse;
                                 // anything unrecognised, including a missing setting, falls back
                                 // to Private.
-                                if (!Enum.TryParse(caSiteContext, true, out installationContext))
+                                if (!Enum.TryParse(installationContextSetting, true, out installationContext))
                                 {
                                     installationContext = InstallationContext.Private;
                                 }
